@@ -27,6 +27,9 @@ namespace CoRhino
                 "CoRhino.icon.png",
                 PanelType.System);
 
+            if (!RhinoMcpInstaller.IsInstalled())
+                RhinoMcpInstaller.RunOnboarding();
+
             return LoadReturnCode.Success;
         }
     }

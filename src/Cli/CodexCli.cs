@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CoRhino.Panel;
+
+namespace CoRhino.Cli;
+
+/// Codex CLI adapter.
+internal sealed class CodexCli : IAgentCli
+{
+    public AgentCliKind Kind => AgentCliKind.Codex;
+
+    public string DisplayName => "Codex";
+
+    public string BinaryName => "codex";
+
+    public string NativeInstallCommand => "npm install -g @openai/codex";
+
+    public IReadOnlyList<string> WellKnownBinaryPaths => Array.Empty<string>();
+
+    public bool SupportsSkillsDrawer => true;
+
+    public bool SupportsSkillsReload => false;
+
+    /// Codex reads skills from the workspace mounts Workspace.EnsureCodexSkillsLinks makes.
+    public bool LoadsSkillsViaWorkspaceMount => true;
+
+    public string? LayerTokenFor(string? sessionId) => AgentCliRegistry.Claude.LayerTokenFor(sessionId);
+
+    public IReadOnlyList<string> BuildArgs(SpawnContext ctx)
+    {
+        // The rhino server per instance and agent, as -c config overrides.
+        var args = new List<string>
+        {
+            "-c", $"mcp_servers.rhino.url=\"http://localhost:{ctx.HostPort}/\"",
+            "-c", $"mcp_servers.rhino.http_headers={{\"X-CoRhino-Agent\"=\"{ctx.AgentId}\"}}",
+        };
+        if (ctx.SandboxEnabled) { args.Add("--sandbox"); args.Add("workspace-write"); }
+        if (ctx.Resume && ctx.SessionId != null) { args.Add("resume"); args.Add(ctx.SessionId); }
+        return args;
+    }
+
+    /// Codex picks its own session id: poll the workspace's sessions until one that
+    /// started at or after this call shows up.
+    public async Task<string?> DiscoverSessionIdAsync(SpawnContext ctx, CancellationToken ct)
+    {
+        if (ctx.Resume) return ctx.SessionId;
+        var since = DateTime.UtcNow;
+        try
+        {
+            while (true)
+            {
+                var found = CodexSessionsCatalog.Scan().FirstOrDefault(s => s.StartedAtUtc >= since);
+                if (found != null) return found.SessionId;
+                await Task.Delay(1000, ct).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            return null;
+        }
+    }
+}
