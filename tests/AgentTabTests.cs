@@ -25,7 +25,7 @@ public class AgentTabTests : PanelTest
 
         Type(panel, "make a box");
         Pump(() => Output(panel).Text.Contains("> make a box"));
-        Assert.Contains("\"content\": \"make a box\"", File.ReadAllText(SessionsCatalog.TranscriptPathFor(sessionId)));
+        Assert.Contains("\"content\":\"make a box\"", File.ReadAllText(SessionsCatalog.TranscriptPathFor(sessionId)));
         Output(panel).Size = new Size(800, 480);
         Pump(() => Output(panel).Text.Contains("size: 100x30"));
 
