@@ -58,7 +58,8 @@ public class DropBoxTests : PanelTest
         string Error(object command) => Send(port, command).Str("error");
 
         Assert.Equal("invalid-request", Error(new { from, action = "spawnTab", prompt = "x", permissionMode = "yolo" }));
-        Assert.Equal("unsupported-cli", Error(new { from, action = "spawnTab", prompt = "x", cli = "codex" }));
+        var unsupported = Send(port, new { from, action = "spawnTab", prompt = "x", cli = "codex" });
+        Assert.Equal(("spawnTab", "unsupported-cli"), (unsupported.Str("action"), unsupported.Str("error")));
         Assert.Equal("target-not-running", Error(new { from, action = "closeTab", target = "nobody" }));
 
         var child = Send(port, new { from, action = "spawnTab", prompt = "wait" }).Str("agentId");

@@ -301,7 +301,12 @@ public class CoRhinoPanel : Eto.Forms.Panel
             any = true;
             if (!AgentCommands.TryParse(json, out var cmd, out var error, out var id))
             {
-                if (id != null) AgentCommands.WriteError(id, cmd.Action, error);
+                if (id != null)
+                {
+                    using var doc = JsonDocument.Parse(json); // parsed once already: an id was read from it
+                    var action = doc.RootElement.TryGetProperty("action", out var a) && a.ValueKind == JsonValueKind.String ? a.GetString() : null;
+                    AgentCommands.WriteError(id, action ?? "", error);
+                }
                 else Log.Write($"[CoRhino] command without a valid id dropped ({Path.GetFileName(file)}).");
                 continue;
             }
