@@ -54,6 +54,7 @@ public class HistoryAndSkillsTests : PanelTest
         name.Text = " ";
         Click(panel, "Rename");
         Assert.StartsWith("plan the tower [", Tabs(panel).SelectedPage!.Text);
+        Assert.StartsWith("plan the tower  ·  ", Sessions(panel).Items[at].Text);
 
         Select(Sessions(panel), "check the codes");
         Click(panel, "Delete");
