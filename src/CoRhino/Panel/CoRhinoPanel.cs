@@ -109,7 +109,7 @@ public class CoRhinoPanel : Eto.Forms.Panel
     private AgentTab? SelectedTab => _tabs.FirstOrDefault(t => t.Page == _tabControl.SelectedPage);
 
     private AgentTab Spawn(IAgentCli cli, string? sessionId = null, bool resume = false, string? permissionMode = null,
-        string? name = null, string? parentAgentId = null)
+        string? name = null, string? parentAgentId = null, string? title = null)
     {
         var cwd = Workspace.EnsureWorkspace();
         // Claude pins its conversation to the id we hand it; Codex picks its own (DiscoverSessionIdAsync).
@@ -121,6 +121,7 @@ public class CoRhinoPanel : Eto.Forms.Panel
             SessionId = sessionId,
             ParentAgentId = parentAgentId,
             CustomName = string.IsNullOrWhiteSpace(name) ? null : name.Trim(),
+            Title = title,
             LayerToken = resume && sessionId != null && SessionLayers.TryGet(sessionId, out var kept) ? kept : cli.LayerTokenFor(sessionId),
         };
         tab.Page.Content = new StackLayout { Items = { new StackLayoutItem(tab.Output, expand: true), tab.Input } };
@@ -184,7 +185,7 @@ public class CoRhinoPanel : Eto.Forms.Panel
             await tab.Pty.StartAsync(binary, args, cwd, env).ConfigureAwait(false);
             var sessionId = await discovery.ConfigureAwait(false);
             if (sessionId != null && tab.SessionId == null)
-                Application.Instance?.AsyncInvoke(() => RememberSession(tab, sessionId));
+                Application.Instance?.AsyncInvoke(() => { RememberSession(tab, sessionId); WriteManifest(); });
         }
         catch (Exception ex)
         {
@@ -205,7 +206,6 @@ public class CoRhinoPanel : Eto.Forms.Panel
         tab.LayerToken ??= tab.Cli.LayerTokenFor(sessionId);
         if (tab.LayerToken != null) SessionLayers.Set(sessionId, tab.LayerToken);
         if (tab.CustomName != null) SessionNames.Set(sessionId, tab.CustomName);
-        WriteManifest();
     }
 
     private static void Type(AgentTab tab, string text)
@@ -370,19 +370,17 @@ public class CoRhinoPanel : Eto.Forms.Panel
             ? CodexSessionsCatalog.TryGetKnownTitle(s.SessionId, out var title)
             : SessionsCatalog.TryGetKnownTitle(s.SessionId, out title);
         if (!known) return;
-        var tab = Spawn(AgentCliRegistry.For(s.Cli), s.SessionId, resume: true, name: s.CustomName);
-        tab.Title = title;
-        UpdateTitle(tab);
-        WriteManifest();
+        Spawn(AgentCliRegistry.For(s.Cli), s.SessionId, resume: true, name: s.CustomName, title: title);
     }
 
     private void RenameSelectedSession()
     {
         if (SelectedSession is not { } s) return;
         SessionNames.Set(s.SessionId, _renameBox.Text);
+        var customName = SessionNames.LoadAll().GetValueOrDefault(s.SessionId);
         foreach (var tab in _tabs.Where(t => t.SessionId == s.SessionId))
         {
-            tab.CustomName = string.IsNullOrWhiteSpace(_renameBox.Text) ? null : _renameBox.Text.Trim();
+            tab.CustomName = customName;
             UpdateTitle(tab);
         }
         RefreshSessions();
