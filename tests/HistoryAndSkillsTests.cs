@@ -66,6 +66,23 @@ public class HistoryAndSkillsTests : PanelTest
     }
 
     [Fact]
+    public void A_refilled_history_keeps_only_a_selection_that_is_still_listed()
+    {
+        var panel = OpenPanel();
+        Pump(() => Output(panel).Text.Contains("session: "));
+        var kept = Prompted(panel, "New Claude tab", "keep the stairs");
+        Prompted(panel, "New Codex tab", "drop the ramp");
+        Click(panel, "Refresh");
+
+        Select(Sessions(panel), "drop the ramp"); // the newest, on the first row
+        Click(panel, "Delete");
+        Assert.Equal(-1, Sessions(panel).SelectedIndex);
+        Click(panel, "Delete");
+        Assert.Equal(kept, Sessions(panel).Items.Single().Key);
+        Assert.True(File.Exists(SessionsCatalog.TranscriptPathFor(kept)));
+    }
+
+    [Fact]
     public void Skills_drawer_lists_user_and_bundled_skills_marks_edits_and_reloads()
     {
         var skill = Path.Combine(Workspace.UserSkillsRoot, "skills", "facade", "SKILL.md");

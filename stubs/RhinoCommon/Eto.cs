@@ -212,7 +212,11 @@ namespace Eto.Forms
 
         public ListItemCollection Items { get; } = new();
         public event EventHandler<EventArgs>? SelectedIndexChanged;
-        public string? SelectedKey => SelectedIndex >= 0 ? Items[SelectedIndex].Key : null;
+        public string? SelectedKey
+        {
+            get => SelectedIndex >= 0 ? Items[SelectedIndex].Key : null;
+            set => SelectedIndex = Items.Select(i => i.Key).ToList().IndexOf(value!);
+        }
 
         public int SelectedIndex
         {

@@ -347,9 +347,11 @@ public class CoRhinoPanel : Eto.Forms.Panel
         var parents = SessionParents.LoadAll();
         _sessionById.Clear();
         foreach (var s in all) _sessionById[s.SessionId] = s;
+        var selected = _sessions.SelectedKey;
         _sessions.Items.Clear();
         foreach (var s in all.Where(s => !(parents.TryGetValue(s.SessionId, out var p) && _sessionById.ContainsKey(p))))
             AddSession(s, 0, all, parents);
+        _sessions.SelectedKey = selected; // the same session when it is still listed, else none
     }
 
     // A session, then its children right under it, indented.
@@ -406,11 +408,14 @@ public class CoRhinoPanel : Eto.Forms.Panel
 
     private void RefreshSkills()
     {
+        var selected = _skills.SelectedKey;
         _skills.Items.Clear();
+        _skills.SelectedIndex = -1;
         _mounts.Text = "";
         if (SelectedTab is not { } tab || !tab.Cli.SupportsSkillsDrawer) return;
         foreach (var skill in SkillsCatalog.Scan(tab.SkillsLoadedAtUtc))
             _skills.Items.Add($"{(skill.NeedsReload ? L10n.T("[要再読み込み] ", "[reload needed] ") : "")}{skill.Name} ({skill.Source}) — {skill.Description}", skill.Path);
+        _skills.SelectedKey = selected;
         if (tab.Cli.LoadsSkillsViaWorkspaceMount)
             _mounts.Text = L10n.T("ワークスペースのスキル: ユーザー ", "Workspace skill mounts: user ") + OnOff(Workspace.CodexUserSkillsLinkActive())
                 + L10n.T("、同梱 ", ", bundled ") + OnOff(Workspace.CodexBundledSkillsLinkActive());
