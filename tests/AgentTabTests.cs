@@ -1,3 +1,4 @@
+using System.Text.Json;
 using CoRhino.Commands;
 using CoRhino.Panel;
 using Eto.Drawing;
@@ -34,21 +35,33 @@ public class AgentTabTests : PanelTest
     }
 
     [Fact]
-    public void Codex_tab_finds_its_session_closes_and_a_missing_cli_shows_its_install_command()
+    public void Codex_tabs_opened_together_take_their_own_sessions_close_and_a_missing_cli_shows_its_install_command()
     {
         var panel = OpenPanel();
+        Click(panel, "New Codex tab");
+        var first = Tabs(panel).SelectedPage!;
         Click(panel, "New Codex tab");
         Pump(() => Output(panel).Text.Contains("session: "));
         Assert.Contains("config: mcp_servers.rhino.url=\"http://localhost:", Output(panel).Text);
         Type(panel, "loft the curves");
-        Pump(() => ManifestTabs().Any(t => t.Str("cli") == "codex" && t.GetProperty("sessionId").GetString() != null));
-        var codex = ManifestTabs().Single(t => t.Str("cli") == "codex");
-        Assert.Contains("session: " + codex.Str("sessionId"), Output(panel).Text);
-        Assert.Equal("s-" + codex.Str("sessionId")[..8], codex.Str("layer"));
+        static bool Found(JsonElement t) => t.Str("cli") == "codex" && t.GetProperty("sessionId").GetString() != null;
+        Pump(() => ManifestTabs().Any(Found));
+        var settled = DateTime.UtcNow.AddSeconds(2);
+        Pump(() => DateTime.UtcNow > settled); // the other tab polls again: the one session is not taken twice
+        Assert.Single(ManifestTabs(), Found);
+        var printed = Output(panel).Text;
+        Tabs(panel).SelectedPage = first;
+        Type(panel, "cap the ends");
+        Pump(() => ManifestTabs().Count(Found) == 2);
+        printed += Output(panel).Text;
+        var codex = ManifestTabs().Where(Found).ToList();
+        Assert.NotEqual(codex[0].Str("sessionId"), codex[1].Str("sessionId"));
+        Assert.All(codex, t => Assert.Contains("session: " + t.Str("sessionId"), printed));
+        Assert.All(codex, t => Assert.Equal("s-" + t.Str("sessionId")[..8], t.Str("layer")));
 
         Click(panel, "Close tab");
-        Assert.DoesNotContain(ManifestTabs(), t => t.Str("cli") == "codex");
-        Assert.False(File.Exists(Path.Combine(RuntimeDir, "status", $"{Manifest().GetProperty("port")}-{codex.Str("agentId")}")));
+        Assert.DoesNotContain(ManifestTabs(), t => t.Str("agentId") == codex[0].Str("agentId"));
+        Assert.False(File.Exists(Path.Combine(RuntimeDir, "status", $"{Manifest().GetProperty("port")}-{codex[0].Str("agentId")}")));
 
         StubsOnPath(false);
         try

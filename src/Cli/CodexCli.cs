@@ -27,6 +27,9 @@ internal sealed class CodexCli : IAgentCli
     /// Codex reads skills from the workspace mounts Workspace.EnsureCodexSkillsLinks makes.
     public bool LoadsSkillsViaWorkspaceMount => true;
 
+    /// Sessions a tab has already taken: two Codex tabs started close together each get their own.
+    private static readonly HashSet<string> Claimed = new();
+
     public string? LayerTokenFor(string? sessionId) => AgentCliRegistry.Claude.LayerTokenFor(sessionId);
 
     public IReadOnlyList<string> BuildArgs(SpawnContext ctx)
@@ -43,7 +46,7 @@ internal sealed class CodexCli : IAgentCli
     }
 
     /// Codex picks its own session id: poll the workspace's sessions until one that
-    /// started at or after this call shows up.
+    /// started at or after this call, and that no other tab has taken, shows up (the earliest first).
     public async Task<string?> DiscoverSessionIdAsync(SpawnContext ctx, CancellationToken ct)
     {
         if (ctx.Resume) return ctx.SessionId;
@@ -52,8 +55,12 @@ internal sealed class CodexCli : IAgentCli
         {
             while (true)
             {
-                var found = CodexSessionsCatalog.Scan().FirstOrDefault(s => s.StartedAtUtc >= since);
-                if (found != null) return found.SessionId;
+                lock (Claimed)
+                {
+                    var found = CodexSessionsCatalog.Scan().OrderBy(s => s.StartedAtUtc)
+                        .FirstOrDefault(s => s.StartedAtUtc >= since && !Claimed.Contains(s.SessionId));
+                    if (found != null && Claimed.Add(found.SessionId)) return found.SessionId;
+                }
                 await Task.Delay(1000, ct).ConfigureAwait(false);
             }
         }

@@ -126,7 +126,8 @@ namespace CoRhino.Pty
 
         private async Task ReadLoop(CancellationToken ct)
         {
-            if (_connection == null) return;
+            var connection = _connection;
+            if (connection == null) return;
 
             byte[] buffer = new byte[4096];
             var decoder = Encoding.UTF8.GetDecoder();
@@ -136,7 +137,7 @@ namespace CoRhino.Pty
             {
                 while (!ct.IsCancellationRequested)
                 {
-                    int count = await _connection.ReaderStream.ReadAsync(buffer, 0, buffer.Length, ct);
+                    int count = await connection.ReaderStream.ReadAsync(buffer, 0, buffer.Length, ct);
                     if (count <= 0) break;
 
                     int charCount = decoder.GetChars(buffer, 0, count, chars, 0);
@@ -160,16 +161,23 @@ namespace CoRhino.Pty
         {
             if (Interlocked.Exchange(ref _exitedRaised, 1) != 0) return;
 
-            try { _connection?.Dispose(); } catch { }
-            _connection = null;
+            // Under _sizeLock, so Write and Resize never see the connection go between check and use.
+            lock (_sizeLock)
+            {
+                try { _connection?.Dispose(); } catch { }
+                _connection = null;
+            }
             Exited?.Invoke(exitCode);
         }
 
         public void Write(byte[] data)
         {
-            if (_connection == null) return;
-            _connection.WriterStream.Write(data, 0, data.Length);
-            _connection.WriterStream.Flush();
+            lock (_sizeLock)
+            {
+                if (_connection == null) return;
+                _connection.WriterStream.Write(data, 0, data.Length);
+                _connection.WriterStream.Flush();
+            }
         }
 
         public void Resize(int cols, int rows)
