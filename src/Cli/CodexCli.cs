@@ -30,6 +30,9 @@ internal sealed class CodexCli : IAgentCli
     /// Sessions a tab has already taken: two Codex tabs started close together each get their own.
     private static readonly HashSet<string> Claimed = new();
 
+    /// When each discovery still waiting began: a session goes to the latest one it started after.
+    private static readonly List<DateTime> Waiting = new();
+
     public string? LayerTokenFor(string? sessionId) => AgentCliRegistry.Claude.LayerTokenFor(sessionId);
 
     public IReadOnlyList<string> BuildArgs(SpawnContext ctx)
@@ -46,11 +49,13 @@ internal sealed class CodexCli : IAgentCli
     }
 
     /// Codex picks its own session id: poll the workspace's sessions until one that
-    /// started at or after this call, and that no other tab has taken, shows up (the earliest first).
+    /// started at or after this call, and not after a later tab's call, and that no other tab has taken,
+    /// shows up (the earliest first).
     public async Task<string?> DiscoverSessionIdAsync(SpawnContext ctx, CancellationToken ct)
     {
         if (ctx.Resume) return ctx.SessionId;
         var since = DateTime.UtcNow;
+        lock (Claimed) Waiting.Add(since);
         try
         {
             while (true)
@@ -58,7 +63,8 @@ internal sealed class CodexCli : IAgentCli
                 lock (Claimed)
                 {
                     var found = CodexSessionsCatalog.Scan().OrderBy(s => s.StartedAtUtc)
-                        .FirstOrDefault(s => s.StartedAtUtc >= since && !Claimed.Contains(s.SessionId));
+                        .FirstOrDefault(s => s.StartedAtUtc >= since && !Claimed.Contains(s.SessionId)
+                            && !Waiting.Any(w => w > since && w <= s.StartedAtUtc));
                     if (found != null && Claimed.Add(found.SessionId)) return found.SessionId;
                 }
                 await Task.Delay(1000, ct).ConfigureAwait(false);
@@ -67,6 +73,10 @@ internal sealed class CodexCli : IAgentCli
         catch (OperationCanceledException)
         {
             return null;
+        }
+        finally
+        {
+            lock (Claimed) Waiting.Remove(since);
         }
     }
 }
