@@ -1,5 +1,3 @@
-using CoRhino.Cli;
-
 namespace CoRhino.Cli;
 
 /// Static lookup from AgentCliKind to the matching adapter singleton.

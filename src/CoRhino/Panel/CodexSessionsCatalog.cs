@@ -270,8 +270,8 @@ internal static class CodexSessionsCatalog
 				if (payload.TryGetProperty("message", out var message)
 					&& message.ValueKind == JsonValueKind.String)
 				{
-					var text2 = message.GetString();
-					if (!string.IsNullOrWhiteSpace(text2)) firstPrompt = text2;
+					var prompt = message.GetString();
+					if (!string.IsNullOrWhiteSpace(prompt)) firstPrompt = prompt;
 				}
 				break;
 			}

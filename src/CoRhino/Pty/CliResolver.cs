@@ -37,17 +37,15 @@ namespace CoRhino.Pty
 
         private static (string? Binary, string[] ExtraArgs, string? EnvPath) ResolveWindows(IAgentCli cli)
         {
-            string? binary = null;
             string[] extraArgs = System.Array.Empty<string>();
 
             var whereLines = WhereExe(cli.BinaryName);
             // Prefer a real .exe — Process.Start can't run a .cmd/.bat (console launches it and exits
             // 0-byte). Only fall back to a shim when no .exe exists.
-            string? preferred = whereLines.FirstOrDefault(l => l.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            string? binary = whereLines.FirstOrDefault(l => l.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                              ?? whereLines.FirstOrDefault(l => l.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase))
                              ?? whereLines.FirstOrDefault(l => l.EndsWith(".bat", StringComparison.OrdinalIgnoreCase))
                              ?? whereLines.FirstOrDefault();
-            binary = preferred;
 
             if (binary is not null && binary.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase))
             {
@@ -68,7 +66,7 @@ namespace CoRhino.Pty
         {
             try
             {
-                var wi = new ProcessStartInfo
+                var psi = new ProcessStartInfo
                 {
                     FileName = "where.exe",
                     Arguments = name,
@@ -77,11 +75,11 @@ namespace CoRhino.Pty
                     UseShellExecute = false,
                     CreateNoWindow = true
                 };
-                using var p = Process.Start(wi);
+                using var p = Process.Start(psi);
                 if (p == null) return new List<string>();
-                string out0 = p.StandardOutput.ReadToEnd();
+                string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit(3000);
-                return out0.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                return output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(l => l.Trim()).Where(l => !string.IsNullOrEmpty(l)).ToList();
             }
             catch { return new List<string>(); }
@@ -150,7 +148,7 @@ namespace CoRhino.Pty
         {
             try
             {
-                var wi = new ProcessStartInfo
+                var psi = new ProcessStartInfo
                 {
                     FileName = "/bin/bash",
                     Arguments = "-lc \"" + command.Replace("\"", "\\\"") + "\"",
@@ -159,11 +157,11 @@ namespace CoRhino.Pty
                     UseShellExecute = false,
                     CreateNoWindow = true
                 };
-                using var p = Process.Start(wi);
+                using var p = Process.Start(psi);
                 if (p == null) return null;
-                string out0 = p.StandardOutput.ReadToEnd().Trim();
+                string output = p.StandardOutput.ReadToEnd().Trim();
                 p.WaitForExit(3000);
-                return string.IsNullOrEmpty(out0) ? null : out0;
+                return string.IsNullOrEmpty(output) ? null : output;
             }
             catch { return null; }
         }
