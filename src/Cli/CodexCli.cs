@@ -60,9 +60,10 @@ internal sealed class CodexCli : IAgentCli
         {
             while (true)
             {
+                var sessions = CodexSessionsCatalog.Scan();
                 lock (Claimed)
                 {
-                    var found = CodexSessionsCatalog.Scan().OrderBy(s => s.StartedAtUtc)
+                    var found = sessions.OrderBy(s => s.StartedAtUtc)
                         .FirstOrDefault(s => s.StartedAtUtc >= since && !Claimed.Contains(s.SessionId)
                             && !Waiting.Any(w => w > since && w <= s.StartedAtUtc));
                     if (found != null && Claimed.Add(found.SessionId)) return found.SessionId;
